@@ -1,0 +1,220 @@
+using System;
+
+namespace JalmeLia
+{
+	[Serializable]
+	public class PersistentRangeField : PersistentField
+	{
+
+		private object _minValue	= null;
+		private object _maxValue		= null;
+
+		
+		public PersistentRangeField(
+			string name, 
+			bool isRequired,
+			bool isReadOnly,
+			EDataType dataType, 
+			object defaultVal) : base(name, isRequired, isReadOnly, dataType, defaultVal)
+		{
+		}
+
+		
+		public PersistentRangeField(
+			string name, 
+			bool isRequired,
+			bool isReadOnly,
+			EDataType dataType) : base(name, isRequired, isReadOnly, dataType, null)
+		{
+		}
+
+
+
+		public PersistentRangeField()	: base()
+		{
+		}
+
+
+
+		public PersistentRangeField(
+			string name, 
+			bool isRequired,
+			bool isReadOnly,
+			EDataType dataType, 
+			object defaultVal, 
+			object minValue,
+			object maxValue) : base(name, isRequired, isReadOnly, dataType, defaultVal)
+		{
+			this._minValue	= minValue;
+			this._maxValue	= maxValue;
+		}
+
+
+
+		public PersistentRangeField(
+			string name, 
+			bool isRequired,
+			bool isReadOnly,
+			EDataType dataType, 
+			object minValue,
+			object maxValue) : base(name, isRequired, isReadOnly, dataType, null)
+		{
+			this._minValue	= minValue;
+			this._maxValue	= maxValue;
+		}
+
+
+		
+		public void setRange(object minValue, object maxValue)
+		{
+			this._minValue	= minValue;
+			this._maxValue	= maxValue;
+		}
+
+
+
+		public object getMinValue()
+		{
+			return _minValue;
+		}
+
+
+
+		public object getMaxValue()
+		{
+			return _maxValue;
+		}
+
+
+
+		public override object Value
+		{
+			get
+			{
+				return base.Value;
+			}
+			set
+			{
+				bool isWorkOut	= false;
+				if(_minValue == null && _maxValue == null)	isWorkOut = true;
+				else switch(this._dataType)
+				{
+					case EDataType.eBigInt : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = (long)value >= (long)_minValue;
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = (long)value <= (long)_maxValue;
+						}
+						break;
+					}
+					case EDataType.eInteger : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = (int)value >= (int)_minValue;
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = (int)value <= (int)_maxValue;
+						}
+						break;
+					}
+					case EDataType.eSmallInt : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = Convert.ToInt16(value) >= Convert.ToInt16(_minValue);
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = Convert.ToInt16(value) <= Convert.ToInt16(_maxValue);
+						}
+						break;
+					}
+					case EDataType.eTinyInt : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = (byte)value >= (byte)_minValue;
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = (byte)value <= (byte)_maxValue;
+						}
+						break;
+					}
+
+					case EDataType.eChar : 
+					case EDataType.eVarChar : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = ((string)value).Length <= (int)_minValue;
+							break;
+						}
+						isWorkOut = true;
+						break;
+					}
+					case EDataType.eDecimal : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = (decimal)value >= (decimal)_minValue;
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = (decimal)value <= (decimal)_maxValue;
+						}
+						break;
+					}
+					case EDataType.eDouble : 
+					case EDataType.eNumeric : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = (double)value >= (double)_minValue;
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = (double)value <= (double)_maxValue;
+						}
+						break;
+					}
+					case EDataType.eDBDate : 
+					case EDataType.eDBTime : 
+					{
+						if(_minValue != null) 
+						{
+							isWorkOut = (DateTime)value >= (DateTime)_minValue;
+							if(!isWorkOut) break;
+						}
+						if(_maxValue != null)
+						{
+							isWorkOut = (DateTime)value <= (DateTime)_maxValue;
+						}
+						break;
+					}
+					default :
+					{
+						isWorkOut = true;
+						break;
+					}
+				}
+				if(!isWorkOut) 
+					throw new Exception("Value specified does not fall within the required range.");
+				
+				base.Value	= value;
+			}
+		}
+	}
+}

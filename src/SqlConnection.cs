@@ -1,0 +1,91 @@
+using System.Data.SqlClient;
+using System.EnterpriseServices;
+
+namespace JalmeLia
+{
+	/// <summary>
+	/// Implements the Abstract Connection class for SQL Server Data Sources
+	/// </summary>
+	public class SqlConnection : Connection
+	{
+		private System.Data.SqlClient.SqlConnection _connection	= null;
+
+		private SqlConnection()
+			: base()
+		{
+			// No Use
+		}
+
+		public SqlConnection(string connectionString)
+			: base(connectionString)
+		{
+			// No Use
+		}
+
+
+		#region Abstract Classes
+
+		public override object getConnection()
+		{
+			return this._connection;
+		}
+
+
+		public override object OpenConnection( string connectionString)
+		{
+			if(this.IsOpen() && this._connection != null)
+			{
+				return this._connection;
+			}
+			else
+			{
+				this._connection	= new System.Data.SqlClient.SqlConnection(connectionString);
+				this._connection.Open();
+				this.setOpen(true);
+				return this._connection;
+			}
+		}
+
+
+		public override void CloseConnection()
+		{
+			this._connection.Close();
+			this._connection	= null;
+			this.setOpen(false);
+		}
+
+
+		public override void SetAbort()
+		{
+			ContextUtil.SetAbort();
+		}
+
+
+		public override void SetComplete()
+		{
+			ContextUtil.SetComplete();
+		}
+
+
+		public override Command	CreateCommand(string commandString, bool isStoredProc)
+		{
+			Command command	= new JalmeLia.SqlCommand((System.Data.SqlClient.SqlConnection)this.getConnection());
+			return command;
+		}
+
+
+
+		public override void SetStatus(EStatus eStatus)
+		{
+			if( eStatus == EStatus.eFail)
+			{
+				SetAbort();
+			}
+			else
+			{
+				SetComplete();
+			}
+		}
+		#endregion
+	}
+}

@@ -77,7 +77,7 @@ namespace JalmeLia
 
 		public override void SetStatus(EStatus eStatus)
 		{
-			if( eStatus == EStatus.eFail)
+			if( eStatus == EStatus.eAbort)
 			{
 				SetAbort();
 			}

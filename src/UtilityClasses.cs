@@ -12,5 +12,4 @@ namespace JalmeLia
 											eVarBinary, eVarChar, eVariant, eVarNumeric, eVarWChar,
 											eWChar, eCursor}
 	public enum		EParamDirection			{eInput = 0, eOutput, eInputOutput, eReturnValue}
-	public enum		EStatus					{eFail, eSuccess}
 }

@@ -219,3 +219,28 @@ namespace JalmeLia.Tests
 		protected override Connection NewConnection() { return new OracleConnection(ConnectionString); }
 	}
 }
+
+namespace JalmeLia.Tests
+{
+	public class SqlProviderTests : ProviderTests
+	{
+		protected override EDBProvider Provider { get { return EDBProvider.SQLCLIENT; } }
+		protected override string ConnectionString
+		{
+			get { return Environment.GetEnvironmentVariable("JALMELIA_SQL") ?? "Server=127.0.0.1," + (Environment.GetEnvironmentVariable("JALMELIA_TDS_PORT") ?? "14339") + ";Database=jalmelia;User ID=jalmelia;Password=jalmelia"; }
+		}
+		protected override Type ErrorType { get { return typeof(System.Data.SqlClient.SqlException); } }
+		protected override string SerialType { get { return "serial"; } }
+		protected override Connection NewConnection() { return new SqlConnection(ConnectionString); }
+
+		[Fact]
+		public void GivesTheIdentityOfTheRowJustInserted()
+		{
+			ItemStore store = Store("identity");
+			store.Insert("pen", 1m, null);
+			store.Insert("ink", 1m, null);
+			Assert.Equal(2L, Convert.ToInt64(store.getIDNTValue("id")));
+			store.ReleaseCommand();
+		}
+	}
+}

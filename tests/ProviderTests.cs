@@ -70,14 +70,13 @@ namespace JalmeLia.Tests
 		protected abstract EDBProvider Provider { get; }
 		protected abstract string ConnectionString { get; }
 		protected abstract Type ErrorType { get; }
-		protected abstract string SerialType { get; }
 		protected abstract Connection NewConnection();
 
 		protected ItemStore Store(string table)
 		{
 			ItemStore store = new ItemStore(ConnectionString, Provider, table + "_" + Provider.ToString().ToLower());
 			store.Run("DROP TABLE IF EXISTS " + store.Table);
-			store.Run("CREATE TABLE " + store.Table + " (id " + SerialType + " PRIMARY KEY, name varchar(20), price numeric(10,2), data bytea)");
+			store.Run("CREATE TABLE " + store.Table + " (id serial PRIMARY KEY, name varchar(20), price numeric(10,2), data bytea)");
 			return store;
 		}
 
@@ -215,7 +214,6 @@ namespace JalmeLia.Tests
 			get { return Environment.GetEnvironmentVariable("JALMELIA_PG") ?? "Host=127.0.0.1;Port=54329;Username=jalmelia;Password=jalmelia;Database=jalmelia"; }
 		}
 		protected override Type ErrorType { get { return typeof(Npgsql.PostgresException); } }
-		protected override string SerialType { get { return "serial"; } }
 		protected override Connection NewConnection() { return new OracleConnection(ConnectionString); }
 	}
 }
@@ -230,7 +228,6 @@ namespace JalmeLia.Tests
 			get { return Environment.GetEnvironmentVariable("JALMELIA_SQL") ?? "Server=127.0.0.1," + (Environment.GetEnvironmentVariable("JALMELIA_TDS_PORT") ?? "14339") + ";Database=jalmelia;User ID=jalmelia;Password=jalmelia"; }
 		}
 		protected override Type ErrorType { get { return typeof(System.Data.SqlClient.SqlException); } }
-		protected override string SerialType { get { return "serial"; } }
 		protected override Connection NewConnection() { return new SqlConnection(ConnectionString); }
 
 		[Fact]

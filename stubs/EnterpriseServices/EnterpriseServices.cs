@@ -32,7 +32,7 @@ namespace System.EnterpriseServices
 		{
 		}
 
-		public static TransactionVote MyTransactionVote { get; set; } = TransactionVote.Commit;
+		public static TransactionVote MyTransactionVote { get; private set; }
 
 		public static void SetAbort()
 		{

@@ -17,7 +17,7 @@ namespace System.Data.OracleClient
 		Blob, Char, Cursor, DateTime, Double, Float, Int16, Int32, NChar, Number, NVarChar, SByte, Timestamp, UInt32, VarChar
 	}
 
-	public sealed class OracleConnection : IDisposable
+	public sealed class OracleConnection
 	{
 		internal readonly NpgsqlConnection Inner;
 
@@ -28,7 +28,6 @@ namespace System.Data.OracleClient
 
 		public void Open() { Inner.Open(); }
 		public void Close() { Inner.Close(); }
-		public void Dispose() { Inner.Dispose(); }
 	}
 
 	public sealed class OracleParameter
@@ -124,7 +123,7 @@ namespace System.Data.OracleClient
 		public void Dispose() { Inner.Dispose(); }
 	}
 
-	public sealed class OracleDataReader : IDisposable
+	public sealed class OracleDataReader
 	{
 		private readonly NpgsqlDataReader _inner;
 
@@ -138,7 +137,6 @@ namespace System.Data.OracleClient
 
 		public bool Read() { return _inner.Read(); }
 		public void Close() { _inner.Close(); }
-		public void Dispose() { _inner.Dispose(); }
 		public object GetValue(int i) { return _inner.GetValue(i); }
 		public int GetOrdinal(string name) { return _inner.GetOrdinal(name); }
 		public string GetName(int i) { return _inner.GetName(i); }

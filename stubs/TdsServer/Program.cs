@@ -40,7 +40,6 @@ namespace TdsServer
 
 	internal sealed class Session
 	{
-		private static readonly byte[] Collation = { 0x09, 0x04, 0xd0, 0x00, 0x34 };
 		private readonly TcpClient _client;
 		private readonly Stream _stream;
 		private NpgsqlConnection _pg;
@@ -164,7 +163,7 @@ namespace TdsServer
 			reply.Raw(server);
 			reply.Bytes(0x0c, 0x00, 0x0f, 0xa0);
 			reply.Bytes(0xe3, 0x08, 0x00, 0x07, 0x05);
-			reply.Raw(Collation);
+			reply.Raw(Tokens.Collation);
 			reply.Byte(0x00);
 			reply.Done(0xfd, 0, 0);
 		}
@@ -455,6 +454,7 @@ namespace TdsServer
 	/// <summary>Builds a reply's token stream.</summary>
 	internal sealed class Tokens
 	{
+		public static readonly byte[] Collation = { 0x09, 0x04, 0xd0, 0x00, 0x34 };
 		private readonly MemoryStream _s = new MemoryStream();
 		private long _moreAt = -1;
 		public long LastRowCount;
@@ -566,7 +566,7 @@ namespace TdsServer
 			else
 			{
 				Bytes(0xe7, 0x40, 0x1f);
-				Raw(new byte[] { 0x09, 0x04, 0xd0, 0x00, 0x34 });
+				Raw(Collation);
 			}
 		}
 

@@ -301,32 +301,25 @@ namespace TdsServer
 				{
 					using (NpgsqlDataReader reader = command.ExecuteReader())
 					{
-						if (outputs.Count == 0)
+						if (outputs.Count == 0 && reader.FieldCount > 0)
 						{
-							if (reader.FieldCount > 0)
-							{
-								reply.Rows(reader);
-								reply.Done(0xff, 0x11, reply.LastRowCount);
-							}
-							reply.Bytes(0x79, 0, 0, 0, 0);
+							reply.Rows(reader);
+							reply.Done(0xff, 0x11, reply.LastRowCount);
 						}
-						else
+						bool read = outputs.Count > 0 && reader.Read();
+						reply.Bytes(0x79, 0, 0, 0, 0);
+						for (int i = 0; i < outputs.Count; i++)
 						{
-							bool read = reader.Read();
-							reply.Bytes(0x79, 0, 0, 0, 0);
-							for (int i = 0; i < outputs.Count; i++)
-							{
-								int ordinal = reader.GetOrdinal(outputs[i].TrimStart('@'));
-								object value = read ? reader.GetValue(ordinal) : DBNull.Value;
-								reply.Byte(0xac);
-								reply.UShort(i);
-								reply.BVarChar(outputs[i]);
-								reply.Bytes(0x01, 0, 0, 0, 0);
-								reply.UShort(0x0009);
-								Column column = new Column(outputs[i], reader.GetFieldType(ordinal), Tokens.Scale(value));
-								reply.Column(column);
-								reply.Value(column, value);
-							}
+							int ordinal = reader.GetOrdinal(outputs[i].TrimStart('@'));
+							object value = read ? reader.GetValue(ordinal) : DBNull.Value;
+							reply.Byte(0xac);
+							reply.UShort(i);
+							reply.BVarChar(outputs[i]);
+							reply.Bytes(0x01, 0, 0, 0, 0);
+							reply.UShort(0x0009);
+							Column column = new Column(outputs[i], reader.GetFieldType(ordinal), Tokens.Scale(value));
+							reply.Column(column);
+							reply.Value(column, value);
 						}
 					}
 					reply.Done(0xfe, 0, 0);
@@ -455,6 +448,8 @@ namespace TdsServer
 	internal sealed class Tokens
 	{
 		public static readonly byte[] Collation = { 0x09, 0x04, 0xd0, 0x00, 0x34 };
+		/// <summary>Types sent with a 1-byte length, whose NULL is 00; the rest have a 2-byte length and NULL ffff.</summary>
+		private static readonly Type[] FixedLength = { typeof(short), typeof(int), typeof(long), typeof(bool), typeof(float), typeof(double), typeof(DateTime), typeof(decimal) };
 		private readonly MemoryStream _s = new MemoryStream();
 		private long _moreAt = -1;
 		public long LastRowCount;
@@ -573,11 +568,9 @@ namespace TdsServer
 		public void Value(Column column, object value)
 		{
 			Type t = column.Type;
-			bool wide = t == typeof(byte[]) || !(t == typeof(short) || t == typeof(int) || t == typeof(long) || t == typeof(bool)
-				|| t == typeof(float) || t == typeof(double) || t == typeof(DateTime) || t == typeof(decimal));
 			if (value == null || value is DBNull)
 			{
-				if (wide) UShort(0xffff); else Byte(0);
+				if (Array.IndexOf(FixedLength, t) < 0) UShort(0xffff); else Byte(0);
 			}
 			else if (t == typeof(short) || t == typeof(int)) { Byte(4); Int(Convert.ToInt32(value)); }
 			else if (t == typeof(long)) { Byte(8); Raw(BitConverter.GetBytes((long)value)); }

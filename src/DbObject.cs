@@ -120,6 +120,7 @@ namespace JalmeLia
 			{
 				OpenConnection(_connectionString);
 			}
+			if(_command != null) _command.Release();
 			_command = _connection.CreateCommand(commandString, isStoredProc);
 			return _command;
 		}
@@ -294,12 +295,12 @@ namespace JalmeLia
 		}
 
 		/// <summary>
-		/// Looks up the key in the resources whose base name is the executing assembly's full name.
+		/// Looks up the key in the resources whose base name is the executing assembly's simple name.
 		/// </summary>
 		protected string GetResString(string resKey) 
 		{  
 			System.Resources.ResourceManager rs =  new ResourceManager(
-				Assembly.GetExecutingAssembly().FullName, 
+				Assembly.GetExecutingAssembly().GetName().Name, 
                 Assembly.GetExecutingAssembly());
 			string sResString = rs.GetString(resKey);
 			return sResString;

@@ -308,6 +308,8 @@ namespace JalmeLia
 				case EDataType.eTinyInt : return OleDbType.TinyInt;
 				case EDataType.eUnsignedBigInt : return OleDbType.UnsignedBigInt;
 				case EDataType.eUnsignedInt : return OleDbType.UnsignedInt;
+				case EDataType.eUnsignedSmallInt : return OleDbType.UnsignedSmallInt;
+				case EDataType.eUnsignedTinyInt : return OleDbType.UnsignedTinyInt;
 				case EDataType.eVarBinary : return OleDbType.VarBinary;
 				case EDataType.eVariant : return OleDbType.Variant;
 				case EDataType.eVarNumeric : return OleDbType.VarNumeric;

@@ -69,9 +69,8 @@ namespace JalmeLia
 
 		public override Command CreateCommand(string commandString, bool isStoredProc)
 		{
-			// The command text and stored-procedure flag are not used here; they reach the command
-			// later through PrepareNew or Prepare.
 			Command cmd = new OleDbCommand((System.Data.OleDb.OleDbConnection) getConnection());
+			cmd.PrepareNew(commandString, isStoredProc);
             return cmd;
 		}
 

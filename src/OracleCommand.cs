@@ -337,6 +337,14 @@ namespace JalmeLia
 					dataType	= OracleType.SByte;
 					break;
 
+				case EDataType.eUnsignedSmallInt :
+					dataType	= OracleType.UInt16;
+					break;
+
+				case EDataType.eUnsignedTinyInt :
+					dataType	= OracleType.Byte;
+					break;
+
 				case EDataType.eUnsignedInt :
 					dataType	= OracleType.UInt32;
 					break;

@@ -70,6 +70,7 @@ namespace JalmeLia
 		public override Command	CreateCommand(string commandString, bool isStoredProc)
 		{
 			Command command	= new JalmeLia.OracleCommand((System.Data.OracleClient.OracleConnection)this.getConnection());
+			command.PrepareNew(commandString, isStoredProc);
 			return command;
 		}
 

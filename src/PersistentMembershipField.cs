@@ -25,6 +25,7 @@ namespace JalmeLia
 
 		public PersistentMembershipField()	: base()
 		{
+			_values		= new ArrayList();
 		}
 
 

@@ -96,19 +96,19 @@ namespace JalmeLia
 			set
 			{
 				bool isWorkOut	= false;
-				if(_minValue == null && _maxValue == null)	isWorkOut = true;
+				if((_minValue == null && _maxValue == null) || value == null)	isWorkOut = true;
 				else switch(this._dataType)
 				{
 					case EDataType.eBigInt : 
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = (long)value >= (long)_minValue;
+							isWorkOut = Convert.ToInt64(value) >= Convert.ToInt64(_minValue);
 							if(!isWorkOut) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = (long)value <= (long)_maxValue;
+							isWorkOut = Convert.ToInt64(value) <= Convert.ToInt64(_maxValue);
 						}
 						break;
 					}
@@ -142,12 +142,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = (byte)value >= (byte)_minValue;
+							isWorkOut = Convert.ToByte(value) >= Convert.ToByte(_minValue);
 							if(!isWorkOut) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = (byte)value <= (byte)_maxValue;
+							isWorkOut = Convert.ToByte(value) <= Convert.ToByte(_maxValue);
 						}
 						break;
 					}
@@ -157,22 +157,25 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = ((string)value).Length <= (int)_minValue;
-							break;
+							isWorkOut = ((string)value).Length >= (int)_minValue;
+							if(!isWorkOut) break;
 						}
-						isWorkOut = true;
+						if(_maxValue != null)
+						{
+							isWorkOut = ((string)value).Length <= (int)_maxValue;
+						}
 						break;
 					}
 					case EDataType.eDecimal : 
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = (decimal)value >= (decimal)_minValue;
+							isWorkOut = Convert.ToDecimal(value) >= Convert.ToDecimal(_minValue);
 							if(!isWorkOut) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = (decimal)value <= (decimal)_maxValue;
+							isWorkOut = Convert.ToDecimal(value) <= Convert.ToDecimal(_maxValue);
 						}
 						break;
 					}
@@ -181,12 +184,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = (double)value >= (double)_minValue;
+							isWorkOut = Convert.ToDouble(value) >= Convert.ToDouble(_minValue);
 							if(!isWorkOut) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = (double)value <= (double)_maxValue;
+							isWorkOut = Convert.ToDouble(value) <= Convert.ToDouble(_maxValue);
 						}
 						break;
 					}

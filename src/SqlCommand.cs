@@ -342,10 +342,12 @@ namespace JalmeLia
 					break;
 
 				case EDataType.eSmallInt :
+				case EDataType.eUnsignedSmallInt :
 					dataType	= SqlDbType.SmallInt;
 					break;
 
 				case EDataType.eTinyInt : 
+				case EDataType.eUnsignedTinyInt :
 					dataType	= SqlDbType.TinyInt;
 					break;
 

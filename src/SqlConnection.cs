@@ -70,6 +70,7 @@ namespace JalmeLia
 		public override Command	CreateCommand(string commandString, bool isStoredProc)
 		{
 			Command command	= new JalmeLia.SqlCommand((System.Data.SqlClient.SqlConnection)this.getConnection());
+			command.PrepareNew(commandString, isStoredProc);
 			return command;
 		}
 

@@ -71,12 +71,13 @@ namespace JalmeLia.Tests
 		}
 
 		[Theory]
-		[InlineData(EDataType.eBigInt, 1L, 10L, 5L, 11L)]
+		[InlineData(EDataType.eBigInt, 1, 10, 5L, 11L)]
 		[InlineData(EDataType.eInteger, 1, 10, 5, 0)]
 		[InlineData(EDataType.eSmallInt, 1, 10, (short)10, (short)11)]
-		[InlineData(EDataType.eTinyInt, (byte)2, (byte)10, (byte)2, (byte)1)]
-		[InlineData(EDataType.eDouble, 1.0, 2.0, 1.5, 2.5)]
-		[InlineData(EDataType.eVarChar, 3, null, "abc", "abcd")]
+		[InlineData(EDataType.eTinyInt, 2, 10, (byte)2, (byte)1)]
+		[InlineData(EDataType.eDouble, 1, 2.0, 1.5, 2.5)]
+		[InlineData(EDataType.eVarChar, 3, 5, "abcd", "ab")]
+		[InlineData(EDataType.eVarChar, null, 5, "abcde", "abcdef")]
 		public void RangeFieldRefusesValuesOutsideItsRange(EDataType type, object min, object max, object inside, object outside)
 		{
 			PersistentRangeField field = new PersistentRangeField("F", false, false, type, min, max);
@@ -85,12 +86,14 @@ namespace JalmeLia.Tests
 			Exception e = Assert.Throws<Exception>(() => field.Value = outside);
 			Assert.Equal("Value specified does not fall within the required range.", e.Message);
 			Assert.Equal(inside, field.Value);
+			field.Value = null;
+			Assert.True(field.Null);
 		}
 
 		[Fact]
 		public void RangeFieldChecksDecimalsAndDates()
 		{
-			PersistentRangeField money = new PersistentRangeField("M", false, false, EDataType.eDecimal, 0m, 9.99m);
+			PersistentRangeField money = new PersistentRangeField("M", false, false, EDataType.eDecimal, 0, 9.99m);
 			money.Value = 9.99m;
 			Assert.Throws<Exception>(() => money.Value = -0.01m);
 			PersistentRangeField day = new PersistentRangeField("D", false, false, EDataType.eDBDate, new DateTime(2000, 1, 1), null);

@@ -53,8 +53,7 @@ namespace JalmeLia.Tests
 
 		public byte[] ReadDataInChunks(int id, int chunk)
 		{
-			Command command = CreateCommand("", false);
-			command.PrepareNew("SELECT data FROM " + Table + " WHERE id = @id", false);
+			Command command = CreateCommand("SELECT data FROM " + Table + " WHERE id = @id", false);
 			command.AddParameter("@id", EDataType.eInteger, id, EParamDirection.eInput);
 			command.ExecuteReader();
 			command.Read();
@@ -109,6 +108,10 @@ namespace JalmeLia.Tests
 			Assert.True(store.NameIsNull());
 			Assert.False(store.Read());
 			store.ReleaseReader();
+			store.SelectAll();
+			store.ExecuteReader();
+			Assert.True(store.Read());
+			Assert.Equal(1, store.Insert("ink", 3m, null));
 			store.ReleaseCommand();
 		}
 

@@ -14,7 +14,7 @@ namespace System.Data.OracleClient
 {
 	public enum OracleType
 	{
-		Blob, Char, Cursor, DateTime, Double, Float, Int16, Int32, NChar, Number, NVarChar, SByte, Timestamp, UInt32, VarChar
+		Blob, Byte, Char, Cursor, DateTime, Double, Float, Int16, Int32, NChar, Number, NVarChar, SByte, Timestamp, UInt16, UInt32, VarChar
 	}
 
 	public sealed class OracleConnection
@@ -63,8 +63,10 @@ namespace System.Data.OracleClient
 				case OracleType.Timestamp: return NpgsqlDbType.Timestamp;
 				case OracleType.Double: return NpgsqlDbType.Double;
 				case OracleType.Float: return NpgsqlDbType.Real;
+				case OracleType.Byte:
 				case OracleType.Int16:
 				case OracleType.SByte: return NpgsqlDbType.Smallint;
+				case OracleType.UInt16:
 				case OracleType.Int32: return NpgsqlDbType.Integer;
 				case OracleType.UInt32: return NpgsqlDbType.Bigint;
 				case OracleType.Number: return NpgsqlDbType.Numeric;

@@ -141,7 +141,6 @@ namespace JalmeLia
 		protected void PrepareCommand(string sqlCmd, bool isStoredProc)
 		{
 			_command = CreateCommand(sqlCmd, isStoredProc);
-			_command.PrepareNew(sqlCmd, isStoredProc);
 		}
 
 		/// <summary>

@@ -95,20 +95,20 @@ namespace JalmeLia
 			}
 			set
 			{
-				bool isWorkOut	= false;
-				if((_minValue == null && _maxValue == null) || value == null)	isWorkOut = true;
+				bool isInRange	= false;
+				if((_minValue == null && _maxValue == null) || value == null)	isInRange = true;
 				else switch(this._dataType)
 				{
 					case EDataType.eBigInt : 
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = Convert.ToInt64(value) >= Convert.ToInt64(_minValue);
-							if(!isWorkOut) break;
+							isInRange = Convert.ToInt64(value) >= Convert.ToInt64(_minValue);
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = Convert.ToInt64(value) <= Convert.ToInt64(_maxValue);
+							isInRange = Convert.ToInt64(value) <= Convert.ToInt64(_maxValue);
 						}
 						break;
 					}
@@ -116,12 +116,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = (int)value >= (int)_minValue;
-							if(!isWorkOut) break;
+							isInRange = (int)value >= (int)_minValue;
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = (int)value <= (int)_maxValue;
+							isInRange = (int)value <= (int)_maxValue;
 						}
 						break;
 					}
@@ -129,12 +129,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = Convert.ToInt16(value) >= Convert.ToInt16(_minValue);
-							if(!isWorkOut) break;
+							isInRange = Convert.ToInt16(value) >= Convert.ToInt16(_minValue);
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = Convert.ToInt16(value) <= Convert.ToInt16(_maxValue);
+							isInRange = Convert.ToInt16(value) <= Convert.ToInt16(_maxValue);
 						}
 						break;
 					}
@@ -142,12 +142,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = Convert.ToByte(value) >= Convert.ToByte(_minValue);
-							if(!isWorkOut) break;
+							isInRange = Convert.ToByte(value) >= Convert.ToByte(_minValue);
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = Convert.ToByte(value) <= Convert.ToByte(_maxValue);
+							isInRange = Convert.ToByte(value) <= Convert.ToByte(_maxValue);
 						}
 						break;
 					}
@@ -157,12 +157,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = ((string)value).Length >= (int)_minValue;
-							if(!isWorkOut) break;
+							isInRange = ((string)value).Length >= (int)_minValue;
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = ((string)value).Length <= (int)_maxValue;
+							isInRange = ((string)value).Length <= (int)_maxValue;
 						}
 						break;
 					}
@@ -170,12 +170,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = Convert.ToDecimal(value) >= Convert.ToDecimal(_minValue);
-							if(!isWorkOut) break;
+							isInRange = Convert.ToDecimal(value) >= Convert.ToDecimal(_minValue);
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = Convert.ToDecimal(value) <= Convert.ToDecimal(_maxValue);
+							isInRange = Convert.ToDecimal(value) <= Convert.ToDecimal(_maxValue);
 						}
 						break;
 					}
@@ -184,12 +184,12 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = Convert.ToDouble(value) >= Convert.ToDouble(_minValue);
-							if(!isWorkOut) break;
+							isInRange = Convert.ToDouble(value) >= Convert.ToDouble(_minValue);
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = Convert.ToDouble(value) <= Convert.ToDouble(_maxValue);
+							isInRange = Convert.ToDouble(value) <= Convert.ToDouble(_maxValue);
 						}
 						break;
 					}
@@ -198,22 +198,22 @@ namespace JalmeLia
 					{
 						if(_minValue != null) 
 						{
-							isWorkOut = (DateTime)value >= (DateTime)_minValue;
-							if(!isWorkOut) break;
+							isInRange = (DateTime)value >= (DateTime)_minValue;
+							if(!isInRange) break;
 						}
 						if(_maxValue != null)
 						{
-							isWorkOut = (DateTime)value <= (DateTime)_maxValue;
+							isInRange = (DateTime)value <= (DateTime)_maxValue;
 						}
 						break;
 					}
 					default :
 					{
-						isWorkOut = true;
+						isInRange = true;
 						break;
 					}
 				}
-				if(!isWorkOut) 
+				if(!isInRange) 
 					throw new Exception("Value specified does not fall within the required range.");
 				
 				base.Value	= value;

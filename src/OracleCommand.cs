@@ -146,12 +146,12 @@ namespace JalmeLia
 
 		public override DataSet GetDataSet(string tableName)
 		{
-			OracleDataAdapter oleDA = new OracleDataAdapter(_dsCommand);
-			oleDA.TableMappings.Add("Table", tableName);
+			OracleDataAdapter oracleDA = new OracleDataAdapter(_dsCommand);
+			oracleDA.TableMappings.Add("Table", tableName);
 
 			DataSet dataSet	= new DataSet(tableName);
 
-			oleDA.Fill(dataSet);
+			oracleDA.Fill(dataSet);
 			return dataSet;
 		}
 
@@ -159,25 +159,25 @@ namespace JalmeLia
 
 		public override void PopulateDataSet(string dataTableName, ref DataSet dataSet)
 		{
-			OracleDataAdapter oleDA = new OracleDataAdapter(_dsCommand);
-			oleDA.Fill(dataSet, dataTableName);
+			OracleDataAdapter oracleDA = new OracleDataAdapter(_dsCommand);
+			oracleDA.Fill(dataSet, dataTableName);
 		}
 
 
 		public override void ProcessDataSet(string dataTableName, DataSet dataSet)
 		{
-			OracleDataAdapter oleDA	= new OracleDataAdapter(_dsCommand);
-			OracleCommandBuilder builder = new OracleCommandBuilder(oleDA);
-			oleDA.Update(dataSet, dataTableName);
+			OracleDataAdapter oracleDA	= new OracleDataAdapter(_dsCommand);
+			OracleCommandBuilder builder = new OracleCommandBuilder(oracleDA);
+			oracleDA.Update(dataSet, dataTableName);
 		}
 
 
 
 		public override void ProcessDataSet(DataSet dataSet)
 		{
-			OracleDataAdapter oleDA	= new OracleDataAdapter(_dsCommand);
-			OracleCommandBuilder builder = new OracleCommandBuilder(oleDA);
-			oleDA.Update(dataSet);
+			OracleDataAdapter oracleDA	= new OracleDataAdapter(_dsCommand);
+			OracleCommandBuilder builder = new OracleCommandBuilder(oracleDA);
+			oracleDA.Update(dataSet);
 		}
 
 

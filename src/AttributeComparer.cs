@@ -52,8 +52,7 @@ namespace JalmeLia
             _sortOrder = new ArrayList();
             _types = new ArrayList();
             // ListSortDirection is converted to CompareOrder by its numeric value.
-            CompareOrder co = (CompareOrder) listSortOrder;
-            AddAttribute(attributeName, co);
+            AddAttribute(attributeName, (CompareOrder) listSortOrder);
         }
 
         private static BindingFlags _flags = BindingFlags.GetProperty | 

@@ -78,7 +78,7 @@ namespace JalmeLia
             get
             {
                 ArrayList alItems = new ArrayList();
-                for (int i=0; i < ((IList) this).Count;i++) 
+                for (int i=0; i < Count;i++) 
                     alItems.Add(((IList) this)[i]);
                 return alItems;
             }

@@ -301,8 +301,7 @@ namespace JalmeLia
 			System.Resources.ResourceManager rs =  new ResourceManager(
 				Assembly.GetExecutingAssembly().GetName().Name, 
                 Assembly.GetExecutingAssembly());
-			string sResString = rs.GetString(resKey);
-			return sResString;
+			return rs.GetString(resKey);
 		}
 
 		protected void SetStatus(EStatus eStatus)

@@ -220,8 +220,7 @@ namespace JalmeLia
 
 		public override bool IsNull(int colIndex)
 		{
-            object o = getValue(colIndex);
-			return (o == System.DBNull.Value);
+			return getValue(colIndex) == System.DBNull.Value;
 		}
 
 		public override object getValue(string columnName)
@@ -244,8 +243,7 @@ namespace JalmeLia
 			int iOrdinal = this._dataReader.GetOrdinal(columnName);
 			// A null buffer makes GetBytes return the field's total length in bytes instead of
 			// copying anything.
-			long fieldSize = this._dataReader.GetBytes(iOrdinal, 0, null, 0, 0);
-			return fieldSize;
+			return this._dataReader.GetBytes(iOrdinal, 0, null, 0, 0);
 		}
 
 		public override byte[] getBytes(string columnName)

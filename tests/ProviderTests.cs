@@ -219,10 +219,7 @@ namespace JalmeLia.Tests
 		protected override Type ErrorType { get { return typeof(Npgsql.PostgresException); } }
 		protected override Connection NewConnection() { return new OracleConnection(ConnectionString); }
 	}
-}
 
-namespace JalmeLia.Tests
-{
 	public class SqlProviderTests : ProviderTests
 	{
 		protected override EDBProvider Provider { get { return EDBProvider.SQLCLIENT; } }
